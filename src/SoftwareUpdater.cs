@@ -62,6 +62,7 @@ namespace SoftwareUpdater
                     }
                 };
                 pro.Start();
+                pro.BeginErrorReadLine();
 
                 l = "";
                 while (!pro.StandardOutput.EndOfStream)
@@ -219,6 +220,7 @@ namespace SoftwareUpdater
                     }
                 };
                 pro.Start();
+                pro.BeginErrorReadLine();
 
                 while (!pro.StandardOutput.EndOfStream)
                 {

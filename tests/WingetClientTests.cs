@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SoftwareUpdater.Tests
@@ -18,6 +19,23 @@ namespace SoftwareUpdater.Tests
             Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + OriginalPath);
         }
 
+        // Puts first on PATH a winget that writes 1 MB to standard error, more than a pipe holds, then runs the stand-in.
+        static void FloodStandardErrorFirst()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string winget = Path.Combine(dir, "winget");
+            File.WriteAllText(winget, "#!/bin/sh\nhead -c 1000000 /dev/zero | tr '\\0' e >&2\nexec \"" + Path.Combine(Stubs, "winget") + "\" \"$@\"\n");
+            File.SetUnixFileMode(winget, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        static string Within30Seconds(Func<string> call)
+        {
+            Task<string> task = Task.Run(call);
+            Assert.True(task.Wait(TimeSpan.FromSeconds(30)), "the call hung");
+            return task.Result;
+        }
+
         [Fact]
         public void BothCallsReturnEmptyWhenWingetCannotBeStarted()
         {
@@ -32,6 +50,8 @@ namespace SoftwareUpdater.Tests
             Assert.Equal("Name|Id|Version|Available|Source|\n"
                 + "Mozilla Firefox (x64 en-US)|Mozilla.Firefox|131.0.3|133.0|winget|\n"
                 + "微信|Tencent.WeChat|3.9.10.19|3.9.12.17|winget|\n", WingetClient.GetSoftwareData("upgrade"));
+            FloodStandardErrorFirst();
+            Assert.StartsWith("Name|Id|", Within30Seconds(() => WingetClient.GetSoftwareData("upgrade")));
         }
 
         [Fact]
@@ -54,6 +74,8 @@ namespace SoftwareUpdater.Tests
         {
             Assert.EndsWith("\nSuccessfully installed\n", WingetClient.DoSoftwareDataAction("install --id 7zip.7zip"));
             Assert.Contains("\n7-Zip 24.08 (x64)|7zip.7zip|24.08||winget|\n", WingetClient.GetSoftwareData("list"));
+            FloodStandardErrorFirst();
+            Assert.EndsWith("\nSuccessfully installed\n", Within30Seconds(() => WingetClient.DoSoftwareDataAction("upgrade --id Mozilla.Firefox")));
         }
     }
 }
