@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -12,13 +11,10 @@ namespace SoftwareUpdater
     {
         static bool IsChinese(string text)
         {
-            char[] chr = text.ToCharArray();
             bool Chinese = false;
-            UnicodeCategory type;
-            foreach (char ch in chr)
+            foreach (char ch in text)
             {
-                type = char.GetUnicodeCategory(ch);
-                if (type == UnicodeCategory.OtherLetter)
+                if (char.GetUnicodeCategory(ch) == UnicodeCategory.OtherLetter)
                 {
                     Chinese = true;
                     break;
@@ -28,10 +24,7 @@ namespace SoftwareUpdater
         }
         static int GetChineseCharactersCount(string d)
         {
-            int length = d.Length;
-            int byteAmount = Encoding.UTF8.GetByteCount(d);
-            int chineseCharactersCount = (byteAmount - length) / 2;
-            return chineseCharactersCount;
+            return (Encoding.UTF8.GetByteCount(d) - d.Length) / 2;
         }
 
         [return: MarshalAs(UnmanagedType.LPTStr)]
@@ -69,10 +62,10 @@ namespace SoftwareUpdater
                 {
                     string line = pro.StandardOutput.ReadLine();
                     data.Add(line);
-                    l = l + line.ToString() + "\n";
+                    l = l + line + "\n";
                 }
                 pro.WaitForExit();
-                if (args.IndexOf("upgrade") >= 0 && data.Count() > 0)
+                if (args.IndexOf("upgrade") >= 0 && data.Count > 0)
                 {
                     data.RemoveAt(data.Count - 1);
                 }
@@ -88,7 +81,7 @@ namespace SoftwareUpdater
                 int skipLine = 0;
                 foreach (string onedata in data)
                 {
-                    l = onedata.ToString();
+                    l = onedata;
                     if (l.IndexOf("---------------------------") >= 0)
                     {
                         break;
@@ -140,7 +133,7 @@ namespace SoftwareUpdater
                 s = "";
                 foreach (string onedata in data)
                 {
-                    l = onedata.ToString();
+                    l = onedata;
                     if (onedata.Trim().Length >= 46)
                     {
                         for (i = 0; i <= n; i++)
@@ -239,7 +232,7 @@ namespace SoftwareUpdater
 
             foreach (string onedata in data)
             {
-                s = s + onedata.ToString() + "\n";
+                s = s + onedata + "\n";
             }
 
             return s;
