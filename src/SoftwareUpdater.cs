@@ -11,31 +11,31 @@ namespace SoftwareUpdater
     {
         static bool IsChinese(string text)
         {
-            bool Chinese = false;
+            bool chinese = false;
             foreach (char ch in text)
             {
                 if (char.GetUnicodeCategory(ch) == UnicodeCategory.OtherLetter)
                 {
-                    Chinese = true;
+                    chinese = true;
                     break;
                 }
             }
-            return Chinese;
+            return chinese;
         }
-        static int GetChineseCharactersCount(string d)
+        static int GetChineseCharactersCount(string text)
         {
-            return (Encoding.UTF8.GetByteCount(d) - d.Length) / 2;
+            return (Encoding.UTF8.GetByteCount(text) - text.Length) / 2;
         }
 
         [return: MarshalAs(UnmanagedType.LPTStr)]
         public static string GetSoftwareData(string args)
         {
-            string l = "";
-            int m = 0;
-            int n = 0;
+            string text = "";
+            int width = 0;
+            int lastColumn = 0;
             int i;
-            string k = "";
-            string s;
+            string header = "";
+            string result;
             List<string> data = new List<string>();
 
             try
@@ -57,12 +57,12 @@ namespace SoftwareUpdater
                 pro.Start();
                 pro.BeginErrorReadLine();
 
-                l = "";
+                text = "";
                 while (!pro.StandardOutput.EndOfStream)
                 {
                     string line = pro.StandardOutput.ReadLine();
                     data.Add(line);
-                    l = l + line + "\n";
+                    text = text + line + "\n";
                 }
                 pro.WaitForExit();
                 if (args.IndexOf("upgrade") >= 0 && data.Count > 0)
@@ -70,130 +70,129 @@ namespace SoftwareUpdater
                     data.RemoveAt(data.Count - 1);
                 }
 
-                if (l.IndexOf("---------------------------") < 0)
+                if (text.IndexOf("---------------------------") < 0)
                 {
                     return "";
                 }
 
                 string[] arrTitle = new string[10];
                 string[] arrData = new string[10];
-                int[] arrTitleIndex = new int[10];
+                int[] arrTitleWidth = new int[10];
                 int skipLine = 0;
-                foreach (string onedata in data)
+                foreach (string line in data)
                 {
-                    l = onedata;
-                    if (l.IndexOf("---------------------------") >= 0)
+                    if (line.IndexOf("---------------------------") >= 0)
                     {
                         break;
                     }
                     else
                     {
                         skipLine++;
-                        k = l;
+                        header = line;
                     }
                 }
                 for (i = skipLine; i >= 0; i--)
                 {
                     data.RemoveAt(i);
                 }
-                if (k == "")
+                if (header == "")
                 {
                     return "";
                 }
 
-                l = "";
-                while (k != "")
+                text = "";
+                while (header != "")
                 {
-                    m = k.IndexOf("  ");
-                    if (m >= 10 || m <= 1)
+                    width = header.IndexOf("  ");
+                    if (width >= 10 || width <= 1)
                     {
-                        m = k.IndexOf(" ");
+                        width = header.IndexOf(" ");
                     }
-                    if (m < 0)
+                    if (width < 0)
                     {
-                        arrTitle[n] = k;
-                        arrTitleIndex[n] = -1;
+                        arrTitle[lastColumn] = header;
+                        arrTitleWidth[lastColumn] = -1;
                         break;
                     }
-                    string tt = k.Substring(0, m);
+                    string title = header.Substring(0, width);
 
-                    arrTitle[n] = tt;
-                    k = k.Remove(0, m);
-                    m = m + GetChineseCharactersCount(tt);
+                    arrTitle[lastColumn] = title;
+                    header = header.Remove(0, width);
+                    width = width + GetChineseCharactersCount(title);
 
-                    while (m < 100 && k.Substring(0, 1) == " ")
+                    while (width < 100 && header.Substring(0, 1) == " ")
                     {
-                        k = k.Remove(0, 1);
-                        m += 1;
+                        header = header.Remove(0, 1);
+                        width += 1;
                     }
-                    arrTitleIndex[n] = m;
-                    n += 1;
+                    arrTitleWidth[lastColumn] = width;
+                    lastColumn += 1;
                 }
 
-                s = "";
-                foreach (string onedata in data)
+                result = "";
+                foreach (string line in data)
                 {
-                    l = onedata;
-                    if (onedata.Trim().Length >= 46)
+                    text = line;
+                    if (line.Trim().Length >= 46)
                     {
-                        for (i = 0; i <= n; i++)
+                        for (i = 0; i <= lastColumn; i++)
                         {
                             if (i == 0)
                             {
-                                arrData[i] = l.Substring(0, arrTitleIndex[i]);
+                                arrData[i] = text.Substring(0, arrTitleWidth[i]);
                                 if (IsChinese(arrData[i]))
                                 {
-                                    m = arrTitleIndex[i] - GetChineseCharactersCount(arrData[i]);
-                                    arrData[i] = l.Substring(0, m);
-                                    l = l.Remove(0, m);
+                                    width = arrTitleWidth[i] - GetChineseCharactersCount(arrData[i]);
+                                    arrData[i] = text.Substring(0, width);
+                                    text = text.Remove(0, width);
                                 }
                                 else
                                 {
-                                    l = l.Remove(0, arrTitleIndex[i]);
+                                    text = text.Remove(0, arrTitleWidth[i]);
                                 }
                             }
-                            else if (arrTitleIndex[i] > 0)
+                            else if (arrTitleWidth[i] > 0)
                             {
-                                arrData[i] = l.Substring(0, arrTitleIndex[i]);
-                                l = l.Remove(0, arrTitleIndex[i]);
+                                arrData[i] = text.Substring(0, arrTitleWidth[i]);
+                                text = text.Remove(0, arrTitleWidth[i]);
                             }
                             else
                             {
-                                arrData[i] = l;
+                                arrData[i] = text;
                             }
                         }
-                        for (i = 0; i <= n; i++)
+                        for (i = 0; i <= lastColumn; i++)
                         {
                             arrData[i] = arrData[i].Trim();
-                            s = s + arrData[i] + "|";
+                            result = result + arrData[i] + "|";
                         }
-                        s = s + "\n";
+                        result = result + "\n";
                     }
                 }
-                l = "";
-                for (i = 0; i <= n; i++)
+                text = "";
+                for (i = 0; i <= lastColumn; i++)
                 {
-                    l = l + arrTitle[i] + "|";
+                    text = text + arrTitle[i] + "|";
                 }
 
-                if (n > 0)
+                if (lastColumn > 0)
                 {
-                    s = l + "\n" + s;
+                    result = text + "\n" + result;
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                s = "";
+                result = "";
             }
 
-            return s;
+            return result;
         }
 
         [return: MarshalAs(UnmanagedType.LPTStr)]
         public static string DoSoftwareDataAction(string args)
         {
-            string s = "";
+            string result = "";
             List<string> data = new List<string>();
 
             try
@@ -230,12 +229,12 @@ namespace SoftwareUpdater
                 Console.WriteLine(ex.Message);
             }
 
-            foreach (string onedata in data)
+            foreach (string line in data)
             {
-                s = s + onedata + "\n";
+                result = result + line + "\n";
             }
 
-            return s;
+            return result;
         }
     }
 }
